@@ -627,6 +627,12 @@ namespace BelbeVik
                     "https://speed.cloudflare.com/__down?bytes=10000000",
                     "https://proof.ovh.net/files/10Mb.dat"
                 };
+                // Optional: download from this address instead of the built-in ones
+                string speedTestUrlEnv = Environment.GetEnvironmentVariable("ALINTV_SPEEDTEST_URL");
+                if (!string.IsNullOrWhiteSpace(speedTestUrlEnv))
+                {
+                    testUrls = new[] { speedTestUrlEnv.Trim() };
+                }
 
                 long totalBytes = 0;
                 double maxMbps = 0;
