@@ -45,7 +45,7 @@ public sealed class App : IDisposable
     public JsonElement Reply(string action, string? reqId = null, int seconds = 20)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (lines.TryTake(out var line, deadline - DateTime.UtcNow < TimeSpan.Zero ? TimeSpan.Zero : deadline - DateTime.UtcNow))
+        while (lines.TryTake(out var line, (int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds)))
         {
             var message = JsonDocument.Parse(line).RootElement;
             if (message.GetProperty("action").GetString() == action &&
@@ -70,6 +70,13 @@ public sealed class App : IDisposable
             if (found != null) return found;
         }
         throw new TimeoutException("no window of the program");
+    }
+
+    /// <summary>The program's window, once its page has loaded.</summary>
+    public string LoadedWindow()
+    {
+        Request("{\"action\":\"GET_APP_INFO\"}", "APP_INFO");
+        return Window();
     }
 
     /// <summary>Gives the window the keyboard focus, then runs xdotool's commands (key ..., type ...) on it.</summary>

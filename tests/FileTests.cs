@@ -10,8 +10,7 @@ public class FileTests
         using var app = new App();
         var path = Path.Combine(app.DataDir, fileName);
         File.WriteAllText(path, content);
-        app.Request("{\"action\":\"GET_APP_INFO\"}", "APP_INFO");
-        var main = app.Window();
+        var main = app.LoadedWindow();
         app.Send($"{{\"action\":\"{action}\"}}");
 
         var dialog = app.Window(main);

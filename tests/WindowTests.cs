@@ -4,13 +4,6 @@ public class WindowTests
 {
     private static bool Fullscreen(App app) => app.Reply("FULLSCREEN_CHANGED").GetProperty("isFullscreen").GetBoolean();
 
-    /// <summary>The program's window, once its page has loaded.</summary>
-    private static string LoadedWindow(App app)
-    {
-        app.Request("{\"action\":\"GET_APP_INFO\"}", "APP_INFO");
-        return app.Window();
-    }
-
     [Fact]
     public void PageTogglesEntersAndExitsFullscreen()
     {
@@ -31,7 +24,7 @@ public class WindowTests
     public void F11TogglesFullscreen()
     {
         using var app = new App();
-        var window = LoadedWindow(app);
+        var window = app.LoadedWindow();
         App.Keys(window, "key", "F11");
         Assert.True(Fullscreen(app));
         App.Keys(window, "key", "F11");
@@ -42,7 +35,7 @@ public class WindowTests
     public void EscapeIsPostedToTheLoadedPage()
     {
         using var app = new App();
-        App.Keys(LoadedWindow(app), "key", "Escape");
+        App.Keys(app.LoadedWindow(), "key", "Escape");
         app.Reply("ESCAPE_PRESSED");
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Microsoft.Web.WebView2.Core
@@ -23,10 +24,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        public static System.Threading.Tasks.Task<CoreWebView2Environment> CreateAsync(
+        public static Task<CoreWebView2Environment> CreateAsync(
             string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
-            return System.Threading.Tasks.Task.FromResult(new CoreWebView2Environment());
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public string BrowserVersionString
