@@ -94,10 +94,17 @@ namespace Microsoft.Web.WebView2.Core
             while ((line = input.ReadLine()) != null && !host.IsDisposed)
             {
                 string json = line;
-                host.BeginInvoke((MethodInvoker)delegate
+                try
                 {
-                    WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json));
-                });
+                    host.BeginInvoke((MethodInvoker)delegate
+                    {
+                        WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json));
+                    });
+                }
+                catch (InvalidOperationException)
+                {
+                    return; // the window has closed meanwhile
+                }
             }
         }
 
