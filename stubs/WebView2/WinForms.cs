@@ -21,12 +21,12 @@ namespace Microsoft.Web.WebView2.WinForms
         public CoreWebView2 CoreWebView2 { get; private set; }
 
         // Like the real control, completes only once the control's window handle exists.
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             await handleCreated.Task;
             if (CoreWebView2 == null)
             {
-                CoreWebView2 = new CoreWebView2(this, environment ?? await CoreWebView2Environment.CreateAsync());
+                CoreWebView2 = new CoreWebView2(this, environment);
             }
         }
 
