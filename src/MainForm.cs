@@ -34,6 +34,9 @@ namespace BelbeVik
 
         private readonly object configLock = new object();
         private readonly object cacheLock = new object();
+        // Saves run one after another, in the order their messages came
+        private Task configWrite = Task.FromResult(0);
+        private Task cacheWrite = Task.FromResult(0);
         private readonly ConcurrentDictionary<string, CancellationTokenSource> activeFetches = new ConcurrentDictionary<string, CancellationTokenSource>();
 
         private static readonly HttpClient sharedHttpClient;
@@ -54,7 +57,7 @@ namespace BelbeVik
             };
 
             sharedHttpClient = new HttpClient(handler);
-            sharedHttpClient.Timeout = TimeSpan.FromSeconds(45);
+            sharedHttpClient.Timeout = TimeSpan.FromSeconds(180);
             sharedHttpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "IXVIVIA-TV/3.0 (Windows NT 10.0; Win64; x64)");
             sharedHttpClient.DefaultRequestHeaders.TryAddWithoutValidation("Accept", "application/json, text/plain, */*");
         }
@@ -150,7 +153,7 @@ namespace BelbeVik
                 string userDataFolder = Path.Combine(appDataFolder, "WebView2Data");
                 Directory.CreateDirectory(userDataFolder);
 
-                var tvArgs = new StringBuilder("--disable-web-security --allow-running-insecure-content --disable-site-isolation-trials --autoplay-policy=no-user-gesture-required");
+                var tvArgs = new StringBuilder("--autoplay-policy=no-user-gesture-required");
 
                 // Optional test automation: open CDP remote-debugging port for Playwright/Puppeteer test
                 string cdpPortEnv = Environment.GetEnvironmentVariable("ALINTV_CDP_PORT");
@@ -348,7 +351,10 @@ namespace BelbeVik
                                 }
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            PostToWeb(new { action = "SUBTITLE_FILE_ERROR", error = MaskSensitiveText(ex.Message) });
+                        }
                     });
                 }
                 else if (action == "SAVE_CONFIG")
@@ -356,7 +362,7 @@ namespace BelbeVik
                     if (request.ContainsKey("data") && request["data"] != null)
                     {
                         string jsonContent = serializer.Serialize(request["data"]);
-                        Task.Run(() => WriteFileAtomic(configPath, configBackupPath, jsonContent, configLock));
+                        configWrite = configWrite.ContinueWith(t => WriteFileAtomic(configPath, configBackupPath, jsonContent, configLock));
                     }
                 }
                 else if (action == "LOAD_CONFIG")
@@ -376,7 +382,7 @@ namespace BelbeVik
                     if (request.ContainsKey("data") && request["data"] != null)
                     {
                         string jsonContent = serializer.Serialize(request["data"]);
-                        Task.Run(() => WriteFileAtomic(cachePath, null, jsonContent, cacheLock));
+                        cacheWrite = cacheWrite.ContinueWith(t => WriteFileAtomic(cachePath, null, jsonContent, cacheLock));
                     }
                 }
                 else if (action == "LOAD_CACHE")
