@@ -153,20 +153,20 @@ namespace BelbeVik
                 string userDataFolder = Path.Combine(appDataFolder, "WebView2Data");
                 Directory.CreateDirectory(userDataFolder);
 
-                var tvArgs = new StringBuilder("--autoplay-policy=no-user-gesture-required");
+                var browserArgs = new StringBuilder("--autoplay-policy=no-user-gesture-required");
 
                 // Optional test automation: open CDP remote-debugging port for Playwright/Puppeteer test
                 string cdpPortEnv = Environment.GetEnvironmentVariable("ALINTV_CDP_PORT");
                 bool cdpEnabled = !string.IsNullOrWhiteSpace(cdpPortEnv);
                 if (cdpEnabled)
                 {
-                    tvArgs.Append(" --remote-debugging-port=").Append(cdpPortEnv.Trim());
+                    browserArgs.Append(" --remote-debugging-port=").Append(cdpPortEnv.Trim());
                 }
 
                 var envOptions = new CoreWebView2EnvironmentOptions(
                     null, null, null, false, null)
                 {
-                    AdditionalBrowserArguments = tvArgs.ToString()
+                    AdditionalBrowserArguments = browserArgs.ToString()
                 };
                 CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(
                     null, userDataFolder, envOptions
@@ -189,10 +189,10 @@ namespace BelbeVik
                 };
 
                 // Load web application
-                string webFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "index.html");
-                if (File.Exists(webFolder))
+                string indexPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "index.html");
+                if (File.Exists(indexPath))
                 {
-                    webView.CoreWebView2.Navigate(new Uri(webFolder).AbsoluteUri);
+                    webView.CoreWebView2.Navigate(new Uri(indexPath).AbsoluteUri);
                 }
                 else
                 {
