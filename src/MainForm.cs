@@ -116,7 +116,7 @@ namespace BelbeVik
             this.Controls.Add(webView);
 
             // 4. Events
-            this.FormClosing += new FormClosingEventHandler(MainForm_FormClosing);
+            this.FormClosing += MainForm_FormClosing;
 
             // 5. Initialize CoreWebView2
             InitializeWebViewAsync();
@@ -163,8 +163,7 @@ namespace BelbeVik
                     browserArgs.Append(" --remote-debugging-port=").Append(cdpPortEnv.Trim());
                 }
 
-                var envOptions = new CoreWebView2EnvironmentOptions(
-                    null, null, null, false, null)
+                var envOptions = new CoreWebView2EnvironmentOptions
                 {
                     AdditionalBrowserArguments = browserArgs.ToString()
                 };
@@ -181,7 +180,7 @@ namespace BelbeVik
                 webView.CoreWebView2.Settings.IsZoomControlEnabled = false;
 
                 // Listen for messages from the web application
-                webView.CoreWebView2.WebMessageReceived += new EventHandler<CoreWebView2WebMessageReceivedEventArgs>(CoreWebView2_WebMessageReceived);
+                webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
 
                 webView.CoreWebView2.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs ev)
                 {

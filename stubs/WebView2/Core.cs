@@ -12,13 +12,6 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null, string language = null,
-            string targetCompatibleBrowserVersion = null, bool allowSingleSignOnUsingOSPrimaryAccount = false,
-            object customSchemeRegistrations = null)
-        {
-            AdditionalBrowserArguments = additionalBrowserArguments;
-        }
-
         public string AdditionalBrowserArguments { get; set; }
     }
 
