@@ -43,14 +43,14 @@ namespace BelbeVik
 
         static MainForm()
         {
-            System.Net.ServicePointManager.SecurityProtocol = 
+            ServicePointManager.SecurityProtocol = 
                 SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             // Windows Desktop specific: Increase max HTTP connections to handle high-concurrency M3U catalog requests
-            System.Net.ServicePointManager.DefaultConnectionLimit = 32;
+            ServicePointManager.DefaultConnectionLimit = 32;
 
             var handler = new HttpClientHandler
             {
-                AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+                AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
                 AllowAutoRedirect = true,
                 MaxAutomaticRedirections = 10,
                 UseCookies = false
